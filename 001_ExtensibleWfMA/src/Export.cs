@@ -4,10 +4,7 @@ using System.Collections;
 using Microsoft.MetadirectoryServices;
 using System.Workflow.Activities;
 using System.Workflow.ComponentModel;
-using System.Workflow.ComponentModel.Compiler;
-using System.Workflow.ComponentModel.Serialization;
 using System.Workflow.Runtime;
-using System.Workflow.Runtime.Hosting;
 using System.Diagnostics;
 
 

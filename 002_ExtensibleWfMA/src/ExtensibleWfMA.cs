@@ -25,9 +25,9 @@ namespace ExtensibleWfMA
         public static string customDataValue = null;
 
         /// <summary>
-        /// Set by the runtime event handlers and never cleared in the code shown. Once a workflow
-        /// has failed, every later method on this class rethrows that exception after its own work
-        /// is done.
+        /// Set by the runtime event handlers and cleared when a run begins (GenerateImportFile,
+        /// BeginExport). Once a workflow has failed, every later method of that run rethrows that
+        /// exception after its own work is done.
         /// </summary>
         private static Exception workflowException = null;
         /// <summary>
@@ -51,6 +51,8 @@ namespace ExtensibleWfMA
         #region IMAExtensibleFileImport Members
         public void GenerateImportFile(string filename, string connectTo, string user, string password, ConfigParameterCollection configParameters, bool fullImport, TypeDescriptionCollection types, ref string customData)
         {
+            workflowException = null;
+            customDataValue = null;
             try
             {
                 using (WorkflowRuntime workflowRuntime = new WorkflowRuntime())
@@ -142,6 +144,7 @@ namespace ExtensibleWfMA
         #region IMAExtensibleCallExport Members
         public void BeginExport(string connectTo, string user, string password, ConfigParameterCollection configParameters, TypeDescriptionCollection types)
         {
+            workflowException = null;
             try
             {
                 typeDescriptionCollection = types;
