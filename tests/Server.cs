@@ -1,8 +1,4 @@
 using System;
-using System.Collections;
-using System.Runtime.Remoting;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Tcp;
 using ExtensibleWfMA;
 using Xunit;
 
@@ -10,18 +6,16 @@ using Xunit;
 
 namespace ClmWfMA.Tests
 {
-    /// <summary>Serves ClmMaProxy over a TcpChannel in the test process, once, on a free port.</summary>
+    /// <summary>Serves ClmMaProxy in the test process as ClmMaProxyHost does, once, on a free port.</summary>
     static class Server
     {
         public static readonly string ProxyUrl = Start();
 
         static string Start()
         {
+            // The certificate management stand-in reads ClmDirectory.txt from the current folder.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            TcpChannel channel = new TcpChannel(new Hashtable { { "port", 0 } }, null, null);
-            ChannelServices.RegisterChannel(channel, false);
-            RemotingConfiguration.RegisterWellKnownServiceType(typeof(ClmMaProxy), "ClmMaProxy", WellKnownObjectMode.SingleCall);
-            return channel.GetUrlsForUri("ClmMaProxy")[0];
+            return ClmMaProxyHost.Serve(0);
         }
 
         public static ClmMaProxy Proxy
