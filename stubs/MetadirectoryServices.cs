@@ -20,11 +20,9 @@ namespace Microsoft.MetadirectoryServices
         void EndExport();
     }
 
-    [Serializable]
     public class ExtensibleExtensionException : Exception
     {
         public ExtensibleExtensionException(string message) : base(message) { }
-        protected ExtensibleExtensionException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) { }
     }
 
     public class NoSuchParameterException : Exception
