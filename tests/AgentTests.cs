@@ -43,7 +43,9 @@ namespace ClmWfMA.Tests
             string[] lines = File.ReadAllLines(file);
             Assert.Contains(@"pr_assigned_user_name:CONTOSO\alice", lines);
             Assert.Contains("req_priority:5", lines);
-            Assert.DoesNotContain(lines, l => l.StartsWith("pr_ts:") || l.StartsWith("req_ts:") || l.StartsWith("req_target_user_name:CONTOSO\\carol"));
+            Assert.DoesNotContain(lines, l => l.StartsWith("pr_ts:") || l.StartsWith("req_ts:"));
+            // Request 07's target user is not in the cache: its NULL name is left out.
+            Assert.Equal(2, lines.Count(l => l.StartsWith("req_target_user_name:")));
             Assert.Equal(6, lines.Count(l => l.Length == 0));
 
             database.Execute("UPDATE Profiles SET pr_status = 2 WHERE pr_uuid = 'bbbbbbbb-0000-0000-0000-000000000002'");
