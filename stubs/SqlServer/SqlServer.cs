@@ -74,7 +74,7 @@ namespace Stubs
                     if (type == 0x12) PreLogin(w);
                     else if (type == 0x10) loggedIn = Login(message, w);
                     else if (type == 0x06) Done(w, 0x20, 0);
-                    else if (loggedIn && type == 0x01) Query(w, Encoding.Unicode.GetString(message, Headers(message), message.Length - Headers(message)), new Dictionary<string, object>());
+                    else if (loggedIn && type == 0x01) Query(w, Batch(message), new Dictionary<string, object>());
                     else if (loggedIn && type == 0x03) Rpc(message, w);
                     else return;
                     Send(stream, reply.ToArray());
@@ -120,6 +120,13 @@ namespace Stubs
         }
 
         static int Headers(byte[] message) { return BitConverter.ToInt32(message, 0); }
+
+        /// <summary>A SQL batch: its text after the headers.</summary>
+        static string Batch(byte[] message)
+        {
+            int headers = Headers(message);
+            return Encoding.Unicode.GetString(message, headers, message.Length - headers);
+        }
 
         static void PreLogin(BinaryWriter w)
         {
