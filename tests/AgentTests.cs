@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Clm.BusinessLayer;
 using Microsoft.Clm.Common.Requests;
+using ExtensibleWfMA;
 using Microsoft.MetadirectoryServices;
 using RunMA;
 using Xunit;
@@ -77,8 +78,12 @@ namespace ClmWfMA.Tests
         [Fact]
         public void FailedRunsDoNotFailTheNextRun()
         {
+            Assert.Equal("10", Import(true, "", Server.ProxyUrl, Parameters()));
             Assert.Throws<ExtensibleExtensionException>(() => Import(true, "", Server.ProxyUrl, Parameters("ImportWorkflowType=ExtensibleWfMA.NoSuchWF")));
-            Assert.ThrowsAny<Exception>(() => Import(true, "", "tcp://localhost:1/ClmMaProxy", Parameters()));
+            // The failed workflow sets no custom data: the caller's value stays, not the last run's.
+            string customData = "5";
+            Assert.ThrowsAny<Exception>(() => new MACallExport().GenerateImportFile(file, "tcp://localhost:1/ClmMaProxy", Database.User, Database.Password, Parameters(), true, types, ref customData));
+            Assert.Equal("5", customData);
             Assert.Equal("10", Import(true, "", Server.ProxyUrl, Parameters()));
         }
     }

@@ -64,7 +64,7 @@ namespace ClmWfMA.Tests
             // No string supplied: the server's web.config, found through the registry, names the database.
             string web = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(web);
-            File.WriteAllText(Path.Combine(web, "web.config"), "<configuration><connectionStrings><add name=\"Clm\" connectionString=\"Data Source=" + database.DataSource + ";Initial Catalog=CLM;User ID=sa;Password=configured\" /></connectionStrings></configuration>");
+            File.WriteAllText(Path.Combine(web, "web.config"), "<configuration><connectionStrings><add name=\"Clm\" connectionString=\"Initial Catalog=CLM; Data Source=" + database.DataSource + "; User ID=sa; Password=configured\" /></connectionStrings></configuration>");
             using (RegistryKey setup = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Clm\v1.0\Setup")) setup.SetValue("WebFolder", web);
 
             Assert.Equal("10", proxy.GetSqlDatabaseTimeStamp(Database.User, Database.Password, true, null));

@@ -204,6 +204,11 @@ namespace ExtensibleWfMA
             }
             catch (Exception ex)
             {
+                // The runtime started above is stopped again, as it is in EndExport.
+                if ((exportWorkflowRuntime != null) && exportWorkflowRuntime.IsStarted)
+                {
+                    exportWorkflowRuntime.StopRuntime();
+                }
                 logError(ex, "There was an error in BeginExport.", EventLogEntryType.Error, 8051);
                 throw new ExtensibleExtensionException(ex.Message + "\n" + ex.StackTrace);
             }

@@ -176,132 +176,142 @@ namespace ExtensibleWfMA
 
 		public DataTable FullImportProfiles(string sqlUserName, string sqlPassword, bool sqlAuth, string miisSpecifiedConnectionString)
 		{
-			SqlConnection dbConn = new SqlConnection();
-			dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
-			dbConn.Open();
+			using (SqlConnection dbConn = new SqlConnection())
+			{
+				dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
+				dbConn.Open();
 
-            //get list of profiles and link the assigned user name
-            string profileQuery = "select Profiles.* , UserNameCache.unc_user_nt4_name AS pr_assigned_user_name, sc_status, sc_serial_number, sc_permanent_sc_uuid";
-            // NOLOCK reads without taking shared locks, so the import does not block request
-            // processing but may return rows that are not yet committed.
-            profileQuery = profileQuery + " FROM Profiles with (NOLOCK)";
-            profileQuery = profileQuery + " LEFT OUTER JOIN UserNameCache ON Profiles.pr_assigned_user_uuid = UserNameCache.unc_user_uuid";
-            profileQuery = profileQuery + " LEFT OUTER JOIN Smartcards ON Profiles.pr_sc_uuid = Smartcards.sc_uuid";
+                //get list of profiles and link the assigned user name
+                string profileQuery = "select Profiles.* , UserNameCache.unc_user_nt4_name AS pr_assigned_user_name, sc_status, sc_serial_number, sc_permanent_sc_uuid";
+                // NOLOCK reads without taking shared locks, so the import does not block request
+                // processing but may return rows that are not yet committed.
+                profileQuery = profileQuery + " FROM Profiles with (NOLOCK)";
+                profileQuery = profileQuery + " LEFT OUTER JOIN UserNameCache ON Profiles.pr_assigned_user_uuid = UserNameCache.unc_user_uuid";
+                profileQuery = profileQuery + " LEFT OUTER JOIN Smartcards ON Profiles.pr_sc_uuid = Smartcards.sc_uuid";
 
-            SqlDataAdapter dataAdapter = new SqlDataAdapter(profileQuery, dbConn);
-            DataSet dataSet = new DataSet();
+                SqlDataAdapter dataAdapter = new SqlDataAdapter(profileQuery, dbConn);
+                DataSet dataSet = new DataSet();
 
-            // Fill uses the connection that is already open and leaves it open, so it must be
-            // closed explicitly afterwards.
-            dataAdapter.Fill(dataSet, "FullImportProfiles");
-            dbConn.Close();
-            return dataSet.Tables["FullImportProfiles"];
+                // Fill uses the connection that is already open and leaves it open, so it must be
+                // closed explicitly afterwards.
+                dataAdapter.Fill(dataSet, "FullImportProfiles");
+                dbConn.Close();
+                return dataSet.Tables["FullImportProfiles"];
+			}
         }
 
         public DataTable DeltaImportProfiles(string startingTimeStamp, string sqlUserName, string sqlPassword, bool sqlAuth, string miisSpecifiedConnectionString)
         {
-            SqlConnection dbConn = new SqlConnection();
-            dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
-            dbConn.Open();
+            using (SqlConnection dbConn = new SqlConnection())
+            {
+                dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
+                dbConn.Open();
 
-            //get list of profiles and link the assigned user name
-            string profileQuery = "select Profiles.* , UserNameCache.unc_user_nt4_name AS pr_assigned_user_name, sc_status, sc_serial_number, sc_permanent_sc_uuid";
-            profileQuery = profileQuery + " FROM Profiles with (NOLOCK)";
-            profileQuery = profileQuery + " LEFT OUTER JOIN UserNameCache ON Profiles.pr_assigned_user_uuid = UserNameCache.unc_user_uuid";
-            profileQuery = profileQuery + " LEFT OUTER JOIN Smartcards ON Profiles.pr_sc_uuid = Smartcards.sc_uuid";
-            // This uses >= rather than >, so rows stamped exactly at the stored marker are read
-            // again. A delta run can therefore repeat rows from the previous run, and the consumer
-            // must tolerate duplicates.
-            profileQuery = profileQuery + " WHERE pr_ts >= @startingTimeStamp";
+                //get list of profiles and link the assigned user name
+                string profileQuery = "select Profiles.* , UserNameCache.unc_user_nt4_name AS pr_assigned_user_name, sc_status, sc_serial_number, sc_permanent_sc_uuid";
+                profileQuery = profileQuery + " FROM Profiles with (NOLOCK)";
+                profileQuery = profileQuery + " LEFT OUTER JOIN UserNameCache ON Profiles.pr_assigned_user_uuid = UserNameCache.unc_user_uuid";
+                profileQuery = profileQuery + " LEFT OUTER JOIN Smartcards ON Profiles.pr_sc_uuid = Smartcards.sc_uuid";
+                // This uses >= rather than >, so rows stamped exactly at the stored marker are read
+                // again. A delta run can therefore repeat rows from the previous run, and the consumer
+                // must tolerate duplicates.
+                profileQuery = profileQuery + " WHERE pr_ts >= @startingTimeStamp";
 
-            SqlDataAdapter dataAdapter = new SqlDataAdapter(profileQuery, dbConn);
-            // The marker arrives as the decimal string produced by GetSqlDatabaseTimeStamp. It is
-            // parsed with the invariant culture so the server's locale cannot change the format. A
-            // null, empty or non-numeric value throws before any query runs.
-            dataAdapter.SelectCommand.Parameters.Add("@startingTimeStamp", SqlDbType.BigInt).Value = long.Parse(startingTimeStamp, CultureInfo.InvariantCulture);
-            DataSet dataSet = new DataSet();
-            dataAdapter.Fill(dataSet, "DeltaImportProfiles");
-            dbConn.Close();
-            return dataSet.Tables["DeltaImportProfiles"];
+                SqlDataAdapter dataAdapter = new SqlDataAdapter(profileQuery, dbConn);
+                // The marker arrives as the decimal string produced by GetSqlDatabaseTimeStamp. It is
+                // parsed with the invariant culture so the server's locale cannot change the format. A
+                // null, empty or non-numeric value throws before any query runs.
+                dataAdapter.SelectCommand.Parameters.Add("@startingTimeStamp", SqlDbType.BigInt).Value = long.Parse(startingTimeStamp, CultureInfo.InvariantCulture);
+                DataSet dataSet = new DataSet();
+                dataAdapter.Fill(dataSet, "DeltaImportProfiles");
+                dbConn.Close();
+                return dataSet.Tables["DeltaImportProfiles"];
+            }
         }
 		
         public DataTable FullImportRequests(string sqlUserName, string sqlPassword, bool sqlAuth, string miisSpecifiedConnectionString)
 		{
-			SqlConnection dbConn = new SqlConnection();
-			dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
-			dbConn.Open();
-            int c_dbFailure = 8;
-            int c_srcProcedure = 4;
-            int c_dbConflict = 9;
-            int c_success = 17;
+			using (SqlConnection dbConn = new SqlConnection())
+			{
+				dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
+				dbConn.Open();
+                int c_dbFailure = 8;
+                int c_srcProcedure = 4;
+                int c_dbConflict = 9;
+                int c_success = 17;
 
-			//get list of requests and link the target user name
-			string requestQuery = "SELECT Requests.* , UserNameCache.unc_user_nt4_name AS req_target_user_name ";
-			// The outer join keeps requests whose target user is not in UserNameCache. For those
-			// rows, req_target_user_name is DBNull.
-			requestQuery += "FROM Requests WITH (NOLOCK) LEFT OUTER JOIN UserNameCache ON Requests.req_target_user_uuid = UserNameCache.unc_user_uuid ";
+				//get list of requests and link the target user name
+				string requestQuery = "SELECT Requests.* , UserNameCache.unc_user_nt4_name AS req_target_user_name ";
+				// The outer join keeps requests whose target user is not in UserNameCache. For those
+				// rows, req_target_user_name is DBNull.
+				requestQuery += "FROM Requests WITH (NOLOCK) LEFT OUTER JOIN UserNameCache ON Requests.req_target_user_uuid = UserNameCache.unc_user_uuid ";
 
-            // A full import returns every request whose status is none of the four values above.
-            // The delta query below applies no status filter, so a delta run also returns requests
-            // in those states.
-            requestQuery = requestQuery + "WHERE req_status <> '" + c_dbFailure + "' ";
-            requestQuery = requestQuery + "AND req_status <> '" + c_srcProcedure + "' ";
-            requestQuery = requestQuery + "AND req_status <> '" + c_dbConflict + "' ";
-            requestQuery = requestQuery + "AND req_status <> '" + c_success + "' ";
+                // A full import returns every request whose status is none of the four values above.
+                // The delta query below applies no status filter, so a delta run also returns requests
+                // in those states.
+                requestQuery = requestQuery + "WHERE req_status <> '" + c_dbFailure + "' ";
+                requestQuery = requestQuery + "AND req_status <> '" + c_srcProcedure + "' ";
+                requestQuery = requestQuery + "AND req_status <> '" + c_dbConflict + "' ";
+                requestQuery = requestQuery + "AND req_status <> '" + c_success + "' ";
 
-			SqlDataAdapter dataAdapter = new SqlDataAdapter(requestQuery, dbConn);
-			DataSet dataSet = new DataSet();
+				SqlDataAdapter dataAdapter = new SqlDataAdapter(requestQuery, dbConn);
+				DataSet dataSet = new DataSet();
 
-			dataAdapter.Fill(dataSet, "FullImportRequests");
-			dbConn.Close();
-			return dataSet.Tables["FullImportRequests"];
+				dataAdapter.Fill(dataSet, "FullImportRequests");
+				dbConn.Close();
+				return dataSet.Tables["FullImportRequests"];
+			}
 		}
 
         public DataTable DeltaImportRequests(string startingTimeStamp, string sqlUserName, string sqlPassword, bool sqlAuth, string miisSpecifiedConnectionString)
         {
-            SqlConnection dbConn = new SqlConnection();
-            dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
-            dbConn.Open();
+            using (SqlConnection dbConn = new SqlConnection())
+            {
+                dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
+                dbConn.Open();
 
-            //get list of requests and link the target user name
-            string requestQuery = "select Requests.* , UserNameCache.unc_user_nt4_name AS req_target_user_name";
-            requestQuery = requestQuery + " FROM Requests with (NOLOCK) LEFT OUTER JOIN UserNameCache ON Requests.req_target_user_uuid = UserNameCache.unc_user_uuid";
-            requestQuery = requestQuery + " WHERE req_ts >= @startingTimeStamp";
+                //get list of requests and link the target user name
+                string requestQuery = "select Requests.* , UserNameCache.unc_user_nt4_name AS req_target_user_name";
+                requestQuery = requestQuery + " FROM Requests with (NOLOCK) LEFT OUTER JOIN UserNameCache ON Requests.req_target_user_uuid = UserNameCache.unc_user_uuid";
+                requestQuery = requestQuery + " WHERE req_ts >= @startingTimeStamp";
 
-            SqlDataAdapter dataAdapter = new SqlDataAdapter(requestQuery, dbConn);
-            dataAdapter.SelectCommand.Parameters.Add("@startingTimeStamp", SqlDbType.BigInt).Value = long.Parse(startingTimeStamp, CultureInfo.InvariantCulture);
-            DataSet dataSet = new DataSet();
+                SqlDataAdapter dataAdapter = new SqlDataAdapter(requestQuery, dbConn);
+                dataAdapter.SelectCommand.Parameters.Add("@startingTimeStamp", SqlDbType.BigInt).Value = long.Parse(startingTimeStamp, CultureInfo.InvariantCulture);
+                DataSet dataSet = new DataSet();
 
-            dataAdapter.Fill(dataSet, "DeltaImportRequests");
-            dbConn.Close();
-            return dataSet.Tables["DeltaImportRequests"];
+                dataAdapter.Fill(dataSet, "DeltaImportRequests");
+                dbConn.Close();
+                return dataSet.Tables["DeltaImportRequests"];
+            }
         }
 	
         public string GetSqlDatabaseTimeStamp(string sqlUserName, string sqlPassword, bool sqlAuth, string miisSpecifiedConnectionString)
 		{
-			SqlConnection dbConn = new SqlConnection();
-			dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
-			dbConn.Open();
-			//convert 000000001234567d to int
-			SqlCommand timestampCommand = new SqlCommand("select CONVERT(VARCHAR(20),CONVERT(BIGINT,@@dbts))");
-			timestampCommand.Connection = dbConn;
-			string timestamp = timestampCommand.ExecuteScalar().ToString();
-			dbConn.Close();
-			return timestamp;
+			using (SqlConnection dbConn = new SqlConnection())
+			{
+				dbConn.ConnectionString = this.GetConnectionString(sqlUserName, sqlPassword, sqlAuth, miisSpecifiedConnectionString);
+				dbConn.Open();
+				//convert 000000001234567d to int
+				SqlCommand timestampCommand = new SqlCommand("select CONVERT(VARCHAR(20),CONVERT(BIGINT,@@dbts))");
+				timestampCommand.Connection = dbConn;
+				string timestamp = timestampCommand.ExecuteScalar().ToString();
+				dbConn.Close();
+				return timestamp;
+			}
 		}
 
 		private string BuildConnectionString(string connectionString)
 		{
 			// Windows authentication is used here. Only Initial Catalog and Data Source are copied
 			// from the configured string, and every other key, including any credentials, is
-			// dropped. Key matching ignores case, and empty entries from a trailing ';' match
-			// nothing.
+			// dropped. Key matching ignores case and the spaces around a key, and empty entries
+			// from a trailing ';' match nothing.
 			string SQLConnectionString = "Connect Timeout=15;" + "Integrated Security=SSPI;" + "Persist Security Info=True;";
 			string[] args = connectionString.Trim().Split(';');
 			foreach (string key in args)
 			{
 				string[] parameters = key.Split('=');
-				switch (parameters[0].ToLower())
+				switch (parameters[0].Trim().ToLower())
 				{
 					case "initial catalog":
 						SQLConnectionString += "Initial Catalog=" + parameters[1] + ";";
@@ -323,7 +333,7 @@ namespace ExtensibleWfMA
 			foreach (string key in args)
 			{
 				string[] parameters = key.Split('=');
-				switch (parameters[0].ToLower())
+				switch (parameters[0].Trim().ToLower())
 				{
 					case "user id":
 						SQLConnectionString += "User ID=" + sqlUserName + ";";
