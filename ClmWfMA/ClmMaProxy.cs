@@ -26,8 +26,7 @@ namespace ExtensibleWfMA
 		/// </summary>
 		private ValidatedData Validate(ApplicationUserRole applicationUserRole, Request request, HybridDictionary data)
 		{
-			ValidatedData vd = DataValidator.Validate(applicationUserRole, request, data);
-			return vd;
+			return DataValidator.Validate(applicationUserRole, request, data);
 		}
 
 		/// <summary>
@@ -137,22 +136,22 @@ namespace ExtensibleWfMA
 		{
 			// One online update can expand into several requests, so this returns a collection
 			// rather than a single Request.
-			RequestCollection request = Create.CreateOnlineUpdateRequestByProfileUuid(profileUuid, reason, string.Empty, comment, requestPriority);
+			RequestCollection requests = Create.CreateOnlineUpdateRequestByProfileUuid(profileUuid, reason, string.Empty, comment, requestPriority);
 
 			// Each request is validated and submitted on its own, all with the same data
 			// collection. If one of them throws, the ones already submitted stay submitted and the
 			// rest are never sent.
-			for (int i = 0; i < request.Count; i++)
+			for (int i = 0; i < requests.Count; i++)
 			{
-				Request r = request[i];
+				Request r = requests[i];
 				ValidatedData vd = this.Validate(ApplicationUserRole.Portal, r, dataCollection);
 				Submit.SubmitRequest(ref r, vd);
 			}
 			// Only the first request's UUID goes back to the caller. An empty collection returns
 			// Guid.Empty, so callers must treat Guid.Empty as "nothing was submitted".
-			if (request.Count > 0)
+			if (requests.Count > 0)
 			{
-				return request[0].RequestUUID;
+				return requests[0].RequestUUID;
 			}
 			else
 				return Guid.Empty;
@@ -308,9 +307,9 @@ namespace ExtensibleWfMA
 			// from a trailing ';' match nothing.
 			string SQLConnectionString = "Connect Timeout=15;" + "Integrated Security=SSPI;" + "Persist Security Info=True;";
 			string[] args = connectionString.Trim().Split(';');
-			foreach (string key in args)
+			foreach (string pair in args)
 			{
-				string[] parameters = key.Split('=');
+				string[] parameters = pair.Split('=');
 				switch (parameters[0].Trim().ToLower())
 				{
 					case "initial catalog":
@@ -330,9 +329,9 @@ namespace ExtensibleWfMA
 			// replaced by the supplied values, so the configured credentials are never used.
 			string SQLConnectionString = "Connect Timeout=15;" + "Integrated Security=False;" + "Persist Security Info=True;";
 			string[] args = connectionString.Trim().Split(';');
-			foreach (string key in args)
+			foreach (string pair in args)
 			{
-				string[] parameters = key.Split('=');
+				string[] parameters = pair.Split('=');
 				switch (parameters[0].Trim().ToLower())
 				{
 					case "user id":
@@ -418,21 +417,20 @@ namespace ExtensibleWfMA
 			// ClmConfiguration is loaded statically, so this reload also replaces the
 			// configuration seen by every other user in this AppDomain.
 			ClmConfiguration.LoadFromFile(connectionStringPath);
-			string connectionString = ClmConfiguration.ConnectionString;
-			return connectionString;
+			return ClmConfiguration.ConnectionString;
 		}
 
 		public ProfileTemplate[] GetProfileTemplates()
 		{
-			Microsoft.Clm.Common.AD.UserProfile[] uProfiles = UserProfiles.GetUserProfiles();
+			Microsoft.Clm.Common.AD.UserProfile[] userProfiles = UserProfiles.GetUserProfiles();
 			// The result has the same length and order as the user profile list, so index x in
 			// both arrays refers to the same template.
-			ProfileTemplate[] profiles = new ProfileTemplate[uProfiles.GetLength(0)];
-			for (int x = 0; x < uProfiles.GetLength(0); x++)
+			ProfileTemplate[] profileTemplates = new ProfileTemplate[userProfiles.GetLength(0)];
+			for (int x = 0; x < userProfiles.GetLength(0); x++)
 			{
-				profiles[x] = Microsoft.Clm.BusinessLayer.Shared.FindOperations.GetProfileTemplate(uProfiles[x].Uuid);
+				profileTemplates[x] = Microsoft.Clm.BusinessLayer.Shared.FindOperations.GetProfileTemplate(userProfiles[x].Uuid);
 			}
-			return profiles;
+			return profileTemplates;
 		}
 
 		public Guid GetGuidFromAccountName(string AccountName)

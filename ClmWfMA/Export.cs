@@ -30,7 +30,7 @@ namespace ExtensibleWfMA
         /// <summary>
         /// The workflow hands back an error as text instead of throwing it across the runtime.
         /// </summary>
-        void PassExceptionTextFromExportEntryWorkflow(string ex);
+        void PassExceptionTextFromExportEntryWorkflow(string exceptionText);
     }
 
 

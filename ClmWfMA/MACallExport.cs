@@ -543,9 +543,9 @@ namespace ExtensibleWfMA
             MACallExport.anchorValue = anchorValue;
         }
 
-        public void PassExceptionTextFromExportEntryWorkflow(string ex)
+        public void PassExceptionTextFromExportEntryWorkflow(string exceptionText)
         {
-            MACallExport.exceptionTextFromExportEntryWorkflow = ex;
+            MACallExport.exceptionTextFromExportEntryWorkflow = exceptionText;
         }
 
         private static void logError(Exception ex, string message, EventLogEntryType eventLogEntryType, int eventID)
